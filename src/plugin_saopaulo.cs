@@ -975,7 +975,7 @@ namespace plugins
         private string CompNfse(Nota nota)
         {
             string issRetidoP = "";
-            if (nota.ISSRetido.Equals("True"))
+            if (nota.ISSRetido.Equals("True", StringComparison.OrdinalIgnoreCase))
                 issRetidoP = "1";
             else
                 issRetidoP = "2";

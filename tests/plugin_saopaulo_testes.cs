@@ -73,6 +73,11 @@ namespace testes
             Assert.Contains("<IdentificacaoTomador><CpfCnpj><Cnpj>11444777000161</Cnpj></CpfCnpj></IdentificacaoTomador><RazaoSocial>Cliente Exemplo Ltda</RazaoSocial>", resposta);
             Assert.Contains("<Bairro>Bela Vista</Bairro>", resposta);
             Assert.Contains("<Email>contato@cliente.com.br</Email>", resposta);
+            Assert.Equal("2", Le(resposta, "IssRetido"));
+            BeltaroEnviarLoteRpsEnvio retido = NovoEnvio("2");
+            retido.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.IssRetido = 1;
+            Envia(retido);
+            Assert.Equal("1", Le(ConsultaRps("2"), "IssRetido"));
         }
 
         [Fact]
