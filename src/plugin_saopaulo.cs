@@ -658,7 +658,7 @@ namespace plugins
                     xml += "<CPFCNPJTomador>\r\n" +
                 "<" + mascara + ">" + cpfCnpjT + "</" + mascara + ">\r\n</CPFCNPJTomador>\r\n" ;
                 }
-                if (tomador.IdentificacaoTomador.InscricaoMunicipal != null && tomador.IdentificacaoTomador.InscricaoMunicipal != "" && tomador.Endereco.CodigoMunicipio.Equals(3550308))
+                if (tomador.IdentificacaoTomador.InscricaoMunicipal != null && tomador.IdentificacaoTomador.InscricaoMunicipal != "" && tomador.Endereco != null && tomador.Endereco.CodigoMunicipio.Equals(3550308))
                 {
                     xml+="<InscricaoMunicipalTomador>" + tomador.IdentificacaoTomador.InscricaoMunicipal + "</InscricaoMunicipalTomador>\r\n";
                 }
