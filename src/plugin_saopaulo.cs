@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Funcoes;
 using System.Security.Cryptography;
+using System.Security;
 namespace plugins
 {
     public class plugin_saopaulo : IPluginSolucao
@@ -135,7 +136,7 @@ namespace plugins
                                         Descricao = campoErro.InnerText;
                                 }
                             }
-                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + Descricao + "</Mensagem></MensagemRetorno>";
+                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(Descricao) + "</Mensagem></MensagemRetorno>";
                         }
                     }
                     string cnpj = envio.ComplementoRps[0].IdentificacaoRps.Serie + "." + envio.ComplementoRps[0].IdentificacaoRps.Numero;
@@ -255,7 +256,7 @@ namespace plugins
                                     Descricao = "NumeroLote " + envio.ConsultarLoteRpsEnvio.Protocolo + ", não encontrado na base de dados da prefeitura!";
                                 else if (Codigo.Equals("1999"))
                                     nfeB = true;
-                                xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + Descricao + "</Mensagem></MensagemRetorno>";
+                                xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(Descricao) + "</Mensagem></MensagemRetorno>";
                             }
                         }
                         Log.WriteLine("Enviando Resposta");
@@ -359,7 +360,7 @@ namespace plugins
                                 }
                             }
                             Log.WriteLine("LISTAERROS");
-                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + Descricao + "</Mensagem></MensagemRetorno>";
+                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(Descricao) + "</Mensagem></MensagemRetorno>";
                         }
                     }
                     Log.WriteLine("Enviando Resposta");
@@ -452,7 +453,7 @@ namespace plugins
                                 }
                             }
                             Log.WriteLine("LISTAERROS");
-                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + Descricao + "</Mensagem></MensagemRetorno>";
+                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(Descricao) + "</Mensagem></MensagemRetorno>";
                         }
                     }
                     Log.WriteLine("Enviando Resposta");
@@ -545,7 +546,7 @@ namespace plugins
                                 }
                             }
                             Log.WriteLine("LISTAERROS");
-                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + Descricao + "</Mensagem></MensagemRetorno>";
+                            xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(Descricao) + "</Mensagem></MensagemRetorno>";
                         }
                     }
                     Log.WriteLine("Enviando Resposta");
