@@ -663,18 +663,18 @@ namespace plugins
                 {
                     xml+="<InscricaoMunicipalTomador>" + tomador.IdentificacaoTomador.InscricaoMunicipal + "</InscricaoMunicipalTomador>\r\n";
                 }
-                xml += "<RazaoSocialTomador>" + tomador.RazaoSocial + "</RazaoSocialTomador>\r\n";
+                xml += "<RazaoSocialTomador>" + SecurityElement.Escape(tomador.RazaoSocial) + "</RazaoSocialTomador>\r\n";
                 if (tomador.Endereco != null)
                 {
-                    xml += "<EnderecoTomador>\r\n<TipoLogradouro>R</TipoLogradouro>\r\n<Logradouro>" + tomador.Endereco.Endereco + "</Logradouro>\r\n"
-                        + "<NumeroEndereco>" + tomador.Endereco.Numero + "</NumeroEndereco>\r\n<ComplementoEndereco>" + tomador.Endereco.Complemento + "</ComplementoEndereco>\r\n"
-                        + "<Bairro>" + tomador.Endereco.Bairro + "</Bairro>\r\n<Cidade>" + tomador.Endereco.CodigoMunicipio + "</Cidade>\r\n<UF>" + tomador.Endereco.Uf + "</UF>\r\n"
+                    xml += "<EnderecoTomador>\r\n<TipoLogradouro>R</TipoLogradouro>\r\n<Logradouro>" + SecurityElement.Escape(tomador.Endereco.Endereco) + "</Logradouro>\r\n"
+                        + "<NumeroEndereco>" + tomador.Endereco.Numero + "</NumeroEndereco>\r\n<ComplementoEndereco>" + SecurityElement.Escape(tomador.Endereco.Complemento) + "</ComplementoEndereco>\r\n"
+                        + "<Bairro>" + SecurityElement.Escape(tomador.Endereco.Bairro) + "</Bairro>\r\n<Cidade>" + tomador.Endereco.CodigoMunicipio + "</Cidade>\r\n<UF>" + tomador.Endereco.Uf + "</UF>\r\n"
                         + "<CEP>" + tomador.Endereco.Cep + "</CEP>\r\n</EnderecoTomador>\r\n";
                 }
                 if (tomador.Contato != null)
                     xml += "<EmailTomador>" + tomador.Contato.Email + "</EmailTomador>\r\n";
             }
-            xml += "<Discriminacao>" + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Discriminacao + "</Discriminacao>\r\n</RPS>\r\n</PedidoEnvioLoteRPS>";
+            xml += "<Discriminacao>" + SecurityElement.Escape(orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Discriminacao) + "</Discriminacao>\r\n</RPS>\r\n</PedidoEnvioLoteRPS>";
             Log.WriteLine("XML antes de ser assinado\r\n" + xml + "\r\n");
             return xml;
         }
@@ -847,7 +847,7 @@ namespace plugins
                         {
                             if (campo.Name.Equals(saopaulo))
                             {
-                                return campo.InnerText;
+                                return SecurityElement.Escape(campo.InnerText);
                             }
                         }
                     }
@@ -860,7 +860,7 @@ namespace plugins
                 {
                     if (listaCampos[0].HasChildNodes)
                     {
-                        return listaCampos[0].InnerText;
+                        return SecurityElement.Escape(listaCampos[0].InnerText);
                     }
                 }
                 return "";
