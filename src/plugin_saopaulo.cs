@@ -794,7 +794,7 @@ namespace plugins
             "<Valores>" +
             "<ValorServicos>"+nota.ValorServicos+"</ValorServicos>" +
             "</Valores>" +
-            "<IssRetido>2</IssRetido>" +
+            "<IssRetido>" + (nota.ISSRetido.Equals("True", StringComparison.OrdinalIgnoreCase) ? "1" : "2") + "</IssRetido>" +
             "<ItemListaServico>" + nota.CodigoServico + "</ItemListaServico>" +
             "<CodigoCnae>0000</CodigoCnae>" +
             "<Discriminacao>" + nota.Discriminacao + "</Discriminacao>" +

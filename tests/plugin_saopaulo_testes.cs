@@ -64,9 +64,11 @@ namespace testes
             Assert.Equal(Le(ConsultaRps("1"), "CodigoVerificacao"), Le(resposta, "CodigoVerificacao"));
             BeltaroEnviarLoteRpsEnvio segundo = NovoEnvio("2");
             tcInfDeclaracaoPrestacaoServico declaracao = segundo.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+            declaracao.Servico.IssRetido = 1;
             declaracao.Tomador.RazaoSocial = "Silva & Filhos Ltda";
             declaracao.Servico.Discriminacao = "Suporte <remoto>";
             resposta = ConsultaLote(Le(Envia(segundo), "Protocolo"));
+            Assert.Equal("1", Le(resposta, "IssRetido"));
             Assert.Equal("Silva & Filhos Ltda", Le(resposta, "RazaoSocial"));
             Assert.Equal("Suporte <remoto>", Le(resposta, "Discriminacao"));
         }
