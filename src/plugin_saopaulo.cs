@@ -139,12 +139,12 @@ namespace plugins
                             xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(Descricao) + "</Mensagem></MensagemRetorno>";
                         }
                     }
-                    string cnpj = envio.ComplementoRps[0].IdentificacaoRps.Serie + "." + envio.ComplementoRps[0].IdentificacaoRps.Numero;
+                    string protocolo = envio.ComplementoRps[0].IdentificacaoRps.Serie + "." + envio.ComplementoRps[0].IdentificacaoRps.Numero;
                     resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>"
                         + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote><DataRecebimento>" + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss")
-                        + "</DataRecebimento><Protocolo>" + cnpj  + "</Protocolo></EnviarLoteRpsResposta>";
+                        + "</DataRecebimento><Protocolo>" + protocolo  + "</Protocolo></EnviarLoteRpsResposta>";
                     string consultarLoteRespostaErro = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno>" + xmlListaErros + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
-                    string chave = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + cnpj;
+                    string chave = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + protocolo;
                     GravaRetornoConsultarLote(consultarLoteRespostaErro, chave);
                 }
                 else
