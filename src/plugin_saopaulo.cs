@@ -221,7 +221,7 @@ namespace plugins
                 doc.LoadXml(respostaSP);
                 string xmlListaErros = "";
                 string situacaoSP = "";
-                bool nfeB = false;
+                bool loteNaoProcessado = false;
                 XmlNodeList listNodeRespostaSucesso = doc.GetElementsByTagName("Sucesso", "*");
                 if (listNodeRespostaSucesso != null && listNodeRespostaSucesso.Count > 0 && listNodeRespostaSucesso[0].HasChildNodes)
                 {
@@ -255,13 +255,13 @@ namespace plugins
                                 if (Codigo.Equals("1107"))
                                     Descricao = "NumeroLote " + envio.ConsultarLoteRpsEnvio.Protocolo + ", não encontrado na base de dados da prefeitura!";
                                 else if (Codigo.Equals("1999"))
-                                    nfeB = true;
+                                    loteNaoProcessado = true;
                                 xmlListaErros += "<MensagemRetorno><Codigo>" + Codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(Descricao) + "</Mensagem></MensagemRetorno>";
                             }
                         }
                         Log.WriteLine("Enviando Resposta");
 
-                        if (nfeB)
+                        if (loteNaoProcessado)
                             situacaoSP = "<Situacao>2</Situacao>";
                         else
                             situacaoSP = "<Situacao>3</Situacao>";
