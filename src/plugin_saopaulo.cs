@@ -570,28 +570,28 @@ namespace plugins
             tcInfDeclaracaoPrestacaoServico infDec = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             int munPrestador = orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
             int munServico = infDec.Servico.CodigoMunicipio;
-            string cMun="";
+            string tributacao="";
             string tributacaoRPS = FunGenericas.BuscaCampoComplementoRps(orig, "TributacaoRPS", infDec.Rps.IdentificacaoRps.Numero, infDec.Rps.IdentificacaoRps.Serie, infDec.Rps.IdentificacaoRps.Tipo).ToUpper();
             Log.WriteLine("tipoDeTributaçãoRPS: " + tributacaoRPS);
             if (!tributacaoRPS.Equals(""))
             {
                 if (tributacaoRPS.Equals("D") || tributacaoRPS.Equals("M") || tributacaoRPS.Equals("N") || tributacaoRPS.Equals("R") || tributacaoRPS.Equals("S") || tributacaoRPS.Equals("X") || tributacaoRPS.Equals("V") || tributacaoRPS.Equals("P"))
-                    cMun = tributacaoRPS;
+                    tributacao = tributacaoRPS;
                 else
                     Log.WriteLine("Tributação incorreta, são aceito apenas o dados: D,M,N,R,S,X,V,P, para saber mais sobre os códigos\u00A0 da tributação favor acessar o manual da prefeitura.");
             }
             else
             {
                 if (munPrestador == munServico)
-                    cMun = "T";
+                    tributacao = "T";
                 else
-                    cMun = "F";
+                    tributacao = "F";
                 if (infDec.Servico.Valores.ValorIss == 0)
                 {
                     if (orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio)
-                        cMun = "A";
+                        tributacao = "A";
                     else
-                        cMun = "B";
+                        tributacao = "B";
                 }
             }
             string opcao = "3";
@@ -619,7 +619,7 @@ namespace plugins
                 orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero,
                 orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao,
                 "N",
-                cMun,
+                tributacao,
                 orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos,
                 orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorDeducoes,
                 orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico,
@@ -641,7 +641,7 @@ namespace plugins
                 "<SerieRPS>" + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "</SerieRPS>\r\n" +
                 "<NumeroRPS>" + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero + "</NumeroRPS>\r\n</ChaveRPS>\r\n" +
                 "<TipoRPS>RPS</TipoRPS>\r\n<DataEmissao>" + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-dd") + "</DataEmissao>\r\n" +
-                "<StatusRPS>N</StatusRPS>\r\n<TributacaoRPS>" + cMun + "</TributacaoRPS>\r\n" +
+                "<StatusRPS>N</StatusRPS>\r\n<TributacaoRPS>" + tributacao + "</TributacaoRPS>\r\n" +
                 "<ValorServicos>" + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos.ToString().Replace(',', '.') + "</ValorServicos>\r\n" +
                 "<ValorDeducoes>" + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorDeducoes.ToString().Replace(',', '.') + "</ValorDeducoes>\r\n" +
                 "<ValorPIS>"      + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorPis.ToString().Replace(',', '.')  + "</ValorPIS>\r\n" +
