@@ -606,7 +606,7 @@ namespace plugins
                 }
             }
             string issRetido = (orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.IssRetido == 1 ? "S" : "N");
-            string issRetMagnet = (orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.IssRetido == 1 ? "true" : "false");
+            string issRetidoXml = (orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.IssRetido == 1 ? "true" : "false");
             string cpfCnpjT = "";
             if (tomador != null && tomador.IdentificacaoTomador != null)
             {
@@ -651,7 +651,7 @@ namespace plugins
                 "<ValorCSLL>"     + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCsll.ToString().Replace(',', '.')   + "</ValorCSLL>\r\n" +
                 "<CodigoServico>" + orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico + "</CodigoServico>\r\n" +
                 "<AliquotaServicos>" + (orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.Aliquota / 100).ToString().Replace(',', '.') + "</AliquotaServicos>\r\n" +
-                "<ISSRetido>" + issRetMagnet + "</ISSRetido>\r\n";
+                "<ISSRetido>" + issRetidoXml + "</ISSRetido>\r\n";
             if (tomador != null && tomador.IdentificacaoTomador != null)
             {
                 if (tomador.IdentificacaoTomador.CpfCnpj != null)
