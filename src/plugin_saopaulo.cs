@@ -937,16 +937,16 @@ namespace plugins
 
         private string CancelarResposta(Nota nota)
         {
-            string ConsutlarNfseSP = "";
+            string CancelarNfseResposta = "";
             //Montando resposta
 
-            ConsutlarNfseSP = "<?xml version=\"1.0\"?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
+            CancelarNfseResposta = "<?xml version=\"1.0\"?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
                 "xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><RetCancelamento><NfseCancelamento versao=\"2.00\"><Confirmacao><Pedido><InfPedidoCancelamento>" +
                 "<IdentificacaoNfse><Numero>" + nota.NumeroNFe + "</Numero><CpfCnpj><Cnpj>" + nota.CNPJ_Prestador + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + nota.InscricaoPrestador
                 + "</InscricaoMunicipal><CodigoMunicipio>" + nota.codigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido>" +
                 "<DataHora>" + nota.DataEmissaoNFe + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>";
 
-            return ConsutlarNfseSP;
+            return CancelarNfseResposta;
         }
 
         private void GravaRetornoConsultarLote(string resposta, string chave)
