@@ -981,12 +981,12 @@ namespace plugins
             else
                 issRetidoP = "2";
 
-            string mascaraForn = "";
+            string mascaraTomador = "";
 
             if (nota.CPFCNPJTomador.Length > 11)
-                mascaraForn = "Cnpj";
+                mascaraTomador = "Cnpj";
             else
-                mascaraForn = "Cpf";
+                mascaraTomador = "Cpf";
             string CompNfseSP;
             CompNfseSP = "<CompNfse>" +
                 "<Nfse versao=\"2.00\">" +
@@ -1041,7 +1041,7 @@ namespace plugins
                     "</Prestador>" +
                     "<Tomador>" +
                     "<IdentificacaoTomador>" +
-                    "<CpfCnpj><" + mascaraForn + ">" + nota.CPFCNPJTomador + "</" + mascaraForn + "></CpfCnpj>" +
+                    "<CpfCnpj><" + mascaraTomador + ">" + nota.CPFCNPJTomador + "</" + mascaraTomador + "></CpfCnpj>" +
                     "</IdentificacaoTomador>" +
                     "<RazaoSocial>" + nota.RazaoSocialTomador + "</RazaoSocial>" +
                     "<Endereco>" +
