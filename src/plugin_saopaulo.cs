@@ -757,10 +757,10 @@ namespace plugins
 
         private string ConsultarLoteRpsResposta(Nota nota)
         {
-            string ConsultarNfseResposta = "";
+            string ConsultarLoteRpsResposta = "";
             //Montando resposta
 
-            ConsultarNfseResposta="<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"+
+            ConsultarLoteRpsResposta="<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"+
             "<Situacao>4</Situacao><ListaNfse>" +
             "<CompNfse>" +
             "<Nfse versao=\"2.00\">" +
@@ -821,7 +821,7 @@ namespace plugins
             "</ListaNfse>" +
             "</ConsultarLoteRpsResposta>";
 
-            return ConsultarNfseResposta;
+            return ConsultarLoteRpsResposta;
         }
 
         private string ConsultarNfseResposta(Nota nota)
