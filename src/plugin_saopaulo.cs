@@ -834,18 +834,18 @@ namespace plugins
             return resposta;
         }
 
-        public static string GravaParametro(XmlDocument doc, string saopaulo, string filho)
+        public static string GravaParametro(XmlDocument doc, string nomeCampo, string pai)
         {
-            if (filho != null)
+            if (pai != null)
             {
-                XmlNodeList listaCampos = doc.GetElementsByTagName(filho, "*");
+                XmlNodeList listaCampos = doc.GetElementsByTagName(pai, "*");
                 if (listaCampos != null && listaCampos.Count > 0)
                 {
                     if (listaCampos[0].HasChildNodes)
                     {
                         foreach (XmlNode campo in (listaCampos[0].ChildNodes))
                         {
-                            if (campo.Name.Equals(saopaulo))
+                            if (campo.Name.Equals(nomeCampo))
                             {
                                 return SecurityElement.Escape(campo.InnerText);
                             }
@@ -855,7 +855,7 @@ namespace plugins
             }
             else
             {
-                XmlNodeList listaCampos = doc.GetElementsByTagName(saopaulo, "*");
+                XmlNodeList listaCampos = doc.GetElementsByTagName(nomeCampo, "*");
                 if (listaCampos != null && listaCampos.Count > 0)
                 {
                     if (listaCampos[0].HasChildNodes)
